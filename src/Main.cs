@@ -82,7 +82,7 @@ namespace Server
             TriggerClientEvent(client, "nui:fillOnlineData", onlineCounts);
         }
 
-        private void PlayerJoinedCheckSetup(string client, string oldTempID)
+        private void PlayerJoinedCheckSetup([FromSource] string client, string oldTempID)
         {
             // Only the first player to join triggers the bot setup, because the config is loaded
             // by then and initialSetup is never set back to true.
