@@ -158,6 +158,12 @@ namespace Server
         {
             // The ACE checks take the player's handle string rather than the Player object.
             string player = ActivePlayer.Handle;
+            // A player already on duty keeps that agency and is only told the status again.
+            if (Onduty.TryGetValue(ActivePlayer, out string onDutyAgency) && isOnDuty)
+            {
+                TriggerClientEvent(ActivePlayer, "nui:notifyStatus", "employed", onDutyAgency);
+                return;
+            }
             if (isOnDuty)
             {
                 if (Shared.Main.discordPermissions)
@@ -203,8 +209,14 @@ namespace Server
             }
             else
             {
-                // Dictionary.Remove returns false rather than throwing when the player was never
-                // on duty.
+                // Off duty lowers the counts of the agency the player is stored under. A player
+                // who is not on duty is only told "unemployed".
+                if (onDutyAgency == null)
+                {
+                    TriggerClientEvent(ActivePlayer, "nui:notifyStatus", "unemployed", agency);
+                    return;
+                }
+                agency = onDutyAgency;
                 Onduty.Remove(ActivePlayer);
             }
 

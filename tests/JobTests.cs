@@ -47,9 +47,11 @@ public class JobTests
         Start("");
         Host.Raise(ann, "registerOnDuty", "true", "LSPD");
         Host.Raise(bob, "registerOnDuty", "true", "FIB");
+        Host.Raise(bob, "registerOnDuty", "false", "LSPD");
         Host.Raise(ann, "registerOnDuty", "false", "LSPD");
         Assert.Equal(new[] {
             "1 nui:notifyStatus employed,LSPD", "-1 nui:updateOnlineCount 1,LSPD",
+            "2 nui:notifyStatus unemployed,LSPD",
             "1 nui:notifyStatus unemployed,LSPD", "-1 nui:updateOnlineCount 0,LSPD" }, sent);
     }
 
